@@ -63,9 +63,8 @@ namespace Peldera.Logging.Apm.Extensions
         public static ILogger? CaptureSpan(this ILogger? logger, string name, Action action,
             string type = "CustomSpan", string? subType = null, [CallerMemberName] string? callerName = null)
         {
-            // An empty name runs the action untraced; unlike the other overloads, an empty type
-            // still creates a span and tags it with an empty span.type.
-            if (string.IsNullOrEmpty(name))
+            // An empty name or type runs the action untraced, as in the other overloads.
+            if (string.IsNullOrEmpty(name) || string.IsNullOrEmpty(type))
             {
                 action.Invoke();
                 return logger;

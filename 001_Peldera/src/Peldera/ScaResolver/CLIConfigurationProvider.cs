@@ -86,12 +86,12 @@ namespace Peldera.ScaResolver
 
         private static ParserResult<CommandLineFlags> GetParsedArgs(string[] args)
         {
-            // Rewrites "-h" to "--help" and underscores in option tokens to dashes, so
-            // "--scan_path" parses as "--scan-path"; values are left untouched.
+            // Rewrites "-h" to "--help" and underscores in option names (before any '=') to
+            // dashes, so "--scan_path" parses as "--scan-path"; values are left untouched.
             var realArgs = args
                 .Select((arg, i) =>
                     arg == "-h"                   ? "--help" :
-                    arg.StartsWith("-") ? arg.Replace("_", "-") :
+                    arg.StartsWith("-") ? arg.Split('=')[0].Replace("_", "-") + arg.Substring(arg.Split('=')[0].Length) :
                                           arg);
 
             return new Parser(settings =>
@@ -128,17 +128,17 @@ namespace Peldera.ScaResolver
                     flags.Username.Or(configuration.Username)
                     .ThrowIfNull(nameof(scaResolverConfiguration.Username));
 
-                // Low counts as "not set" for the flag, so an explicit Low on the command line is
-                // overridden by the file value.
+                // The flag's default (None) counts as "not set", so only an explicit None on the
+                // command line is overridden by the file value.
                 scaResolverConfiguration.SeverityThreshold = 
                     flags.SeverityThreshold.Or(
-                        configuration.SeverityThreshold, SeverityThreshold.Low);
+                        configuration.SeverityThreshold, SeverityThreshold.None);
 
                 // Quiet comes only from the flag; a false flag is not replaced by the file.
                 scaResolverConfiguration.Quiet = flags.IsQuiet;
 
                 scaResolverConfiguration.LogLevel =
-                    flags.LogLevel.Or(configuration.LogLevel);
+                    flags.LogLevel.Or(configuration.LogLevel, LogEventLevel.Information);
 
                 scaResolverConfiguration.AuthenticationServerUrl =
                     flags.AuthenticationServerUrl.Or(configuration.AuthenticationServerUrl)
@@ -223,7 +223,7 @@ namespace Peldera.ScaResolver
             }
 
             // Any real parse error becomes an ArgumentException carrying the whole help text,
-            // which Main prints and maps to InvalidRunParameters.
+            // which Main prints and maps to ParsingError.
             if (!errorList.IsHelp() && !errorList.IsVersion())
             {
                 throw new ArgumentException(errorText);

@@ -29,17 +29,16 @@ namespace Peldera.ScaResolver
         public string AuthenticationServerUrl { get; set; }
 
         /// <summary>
-        /// Defaults to Verbose, the enum's zero value, which Or treats as unset and replaces with
-        /// the file value.
+        /// Defaults to Information, which Or treats as unset and replaces with the file value.
         /// </summary>
-        [Option(longName: "log-level", HelpText = "Logging level")]
+        [Option(longName: "log-level", HelpText = "Logging level", Default = LogEventLevel.Information)]
         public LogEventLevel LogLevel { get; set; }
 
         [Option(shortName: 'q', longName: "quiet", HelpText = "If set, logs will not be written to stdout")]
         public bool IsQuiet { get; set; }
 
         [Option(longName: "severity-threshold",
-            HelpText = "The vulnerability severity level from which to return an error exit code")]
+            HelpText = "The vulnerability severity level from which to return an error exit code", Default = SeverityThreshold.None)]
         public SeverityThreshold SeverityThreshold { get; set; }
 
         [Option(shortName: 'a', longName: "account", HelpText = "Authentication server account", Required = false)]

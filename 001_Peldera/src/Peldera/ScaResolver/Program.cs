@@ -39,13 +39,13 @@ namespace Peldera.ScaResolver
             }
             catch (OperationCanceledException)
             {
-                Environment.Exit((int)ErrorCodes.InvalidRunParameters);
+                Environment.Exit((int)ErrorCodes.ParsingError);
                 return;
             }
             catch (ArgumentException e) // Thrown in case of cli parsing errors
             {
                 Console.WriteLine(e.Message);
-                Environment.Exit((int)ErrorCodes.InvalidRunParameters);
+                Environment.Exit((int)ErrorCodes.ParsingError);
                 return;
             }
 
@@ -64,7 +64,7 @@ namespace Peldera.ScaResolver
                 // The logger may still be null if initialization itself failed.
                 _logger?.Debug(e.StackTrace);
 
-                Environment.Exit((int)ErrorCodes.UnexpectedError);
+                Environment.Exit((int)ErrorCodes.InternalError);
             }
         }
 
@@ -99,7 +99,7 @@ namespace Peldera.ScaResolver
                     _logger.Info($"Scan was not successful with status: {result.ScanStatusCode}");
                     // Exits before the summary and threshold check, so a failed scan never reports
                     // the threshold code.
-                    Environment.Exit((int)ErrorCodes.UnexpectedError);
+                    Environment.Exit((int)ErrorCodes.InternalError);
                 }
 
                 PrintRiskReportWarnings(result.RiskReportWarnings);
@@ -111,20 +111,20 @@ namespace Peldera.ScaResolver
                                     $"Review report for more detailed information");
                     // Reached only after a successful scan, so this code means vulnerabilities at
                     // or above the threshold.
-                    Environment.Exit((int)ErrorCodes.SeverityThresholdExceeded);
+                    Environment.Exit((int)ErrorCodes.ExceededVulnerabilitySeverityThreshold);
                 }
             }
             catch (UnexpectedAuthenticationResponseException e)
             {
                 _logger.Error($"Error while trying to authenticate: {e.StackTrace}");
                 _logger.Debug(e.StackTrace);
-                Environment.Exit((int)ErrorCodes.AuthenticationError);
+                Environment.Exit((int)ErrorCodes.AuthenticationFailure);
             }
             catch (AuthenticationFailedException e)
             {
                 _logger.Error($"Error while trying to authenticate: {e.Message}");
                 _logger.Debug(e.StackTrace);
-                Environment.Exit((int)ErrorCodes.AuthenticationError);
+                Environment.Exit((int)ErrorCodes.AuthenticationFailure);
             }
             catch (ScanExecutionException e)
             {
@@ -137,7 +137,7 @@ namespace Peldera.ScaResolver
             {
                 _logger.Error($"Scan failed: {e.Message}");
                 _logger.Debug(e.StackTrace);
-                Environment.Exit((int)ErrorCodes.UnexpectedError);
+                Environment.Exit((int)ErrorCodes.InternalError);
             }
         }
 
