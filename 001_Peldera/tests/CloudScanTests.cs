@@ -3,6 +3,8 @@ using System.Net.Http;
 using System.Net.Http.Json;
 using System.Text.RegularExpressions;
 using System.Threading.Tasks;
+using Peldera.Logging;
+using Peldera.ScaAppClient;
 using Xunit;
 
 namespace Peldera.ScaResolver.Tests
@@ -89,14 +91,25 @@ namespace Peldera.ScaResolver.Tests
             var project = TestSupport.Folder(("requirements.txt", "django==1.11.0\n"));
 
             var refused = Scan(project, "-n", "failures", "-p", "wrong");
-            var noToken = Scan(project, "-n", "failures", "-p", Password, "--authentication-server-url", $"{_server.Url}/nowhere");
             var noManifest = Scan(TestSupport.Folder(), "-n", "failures", "-p", Password);
 
             Assert.Equal((int)ErrorCodes.AuthenticationFailure, refused.ExitCode);
             Assert.Contains("Error while trying to authenticate: The server refused the credentials", refused.Output);
-            Assert.Equal((int)ErrorCodes.AuthenticationFailure, noToken.ExitCode);
             Assert.Equal((int)ErrorCodes.InternalError, noManifest.ExitCode);
             Assert.Contains("Scan was not successful with status: Failed", noManifest.Output);
+        }
+
+        [Fact]
+        public async Task ClientTellsARefusalFromAnAnswerWithoutToken()
+        {
+            var configuration = new ScaResolverConfiguration { AuthenticationServerUrl = $"{_server.Url}/identity" };
+            var client = new ScaAppClient.ScaAppClient(new HttpClient(), configuration, LogManager.GetCurrentClassLogger());
+
+            await Assert.ThrowsAsync<AuthenticationFailedException>(() =>
+                client.AuthenticateAsync(new AccessControlCredentials("scanner", "wrong", "acme")));
+            configuration.AuthenticationServerUrl = $"{_server.Url}/nowhere";
+            await Assert.ThrowsAsync<UnexpectedAuthenticationResponseException>(() =>
+                client.AuthenticateAsync(new AccessControlCredentials("scanner", Password, "acme")));
         }
 
         private record TokenAnswer(string access_token);

@@ -11,7 +11,6 @@ namespace Peldera.ScaResolver.Tests
     {
         private static readonly string Work = TestSupport.Folder();
 
-        // Nothing listens on port 1, so a run that contacted the server would fail.
         private static (int ExitCode, string Output) Run(params string[] args) => TestSupport.Run("ScaResolver", Work, args);
 
         [Fact]
@@ -65,6 +64,7 @@ namespace Peldera.ScaResolver.Tests
         [Fact]
         public void OfflineScanSavesTheEvidence()
         {
+            // Nothing listens on port 1, so a run that contacted the server would fail.
             var ini = TestSupport.Ini("http://127.0.0.1:1");
             var project = TestSupport.Folder(("requirements.txt", "django==1.11.0\n"), ("sub/requirements.txt", "numpy==1.0\n"));
 
