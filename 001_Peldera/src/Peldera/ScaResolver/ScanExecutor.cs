@@ -106,7 +106,7 @@ namespace Peldera.ScaResolver
             {
                 var directoryOfEvidenceFilePath = Path.GetDirectoryName(saveEvidencePath);
                 // The directory is null for a root path, and an empty string for a bare file name
-                // in the working directory; neither needs creating.
+                // in the working directory.
                 if (!string.IsNullOrEmpty(directoryOfEvidenceFilePath) && !Directory.Exists(directoryOfEvidenceFilePath))
                 {
                     Directory.CreateDirectory(directoryOfEvidenceFilePath);
