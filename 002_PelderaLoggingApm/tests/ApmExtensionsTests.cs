@@ -98,6 +98,7 @@ namespace Peldera.Logging.Apm.Tests
             Assert.Equal(4, result);
             Assert.Equal(new[] { "action", "async-action", "async-function", "failing" }, _stopped.Select(a => a.DisplayName));
             Assert.All(_stopped, activity => Assert.Equal(ActivityKind.Server, activity.Kind));
+            Assert.Single(_stopped.Select(activity => activity.Source).Distinct());
             Assert.Equal("Job", Stopped("async-action").GetTagItem("transaction.type"));
             Assert.Equal("CustomTransaction", Stopped("action").GetTagItem("transaction.type"));
             Assert.Equal(ActivityStatusCode.Error, Stopped("failing").Status);

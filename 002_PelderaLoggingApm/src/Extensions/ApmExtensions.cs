@@ -12,6 +12,8 @@ namespace Peldera.Logging.Apm.Extensions
     /// </summary>
     public static class ApmExtensions
     {
+        private static readonly ActivitySource Source = new("Peldera.Logging.Apm", "1.0.0");
+
         /// <summary>
         /// Adds a tag to the current APM transaction, it can be used to filter among
         /// all transactions captured.
@@ -441,9 +443,9 @@ namespace Peldera.Logging.Apm.Extensions
                 // trace is started.
                 ActivityContext.TryParse(tracingContext.TraceData, null, out parentContext);
             }
-            // Reuses the current source so nested transactions share listeners; otherwise a fresh
-            // source is created on each call with no current activity.
-            var source = Activity.Current?.Source ?? new ActivitySource("Peldera.Logging.Apm", "1.0.0");
+            // Reuses the current source so nested transactions share listeners; otherwise the
+            // library's one shared source.
+            var source = Activity.Current?.Source ?? Source;
             // Passing an explicit parent continues the remote trace; otherwise the activity
             // attaches to Activity.Current if one exists.
             var activity = parentContext != default
