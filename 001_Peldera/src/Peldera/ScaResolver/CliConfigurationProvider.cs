@@ -78,7 +78,7 @@ namespace Peldera.ScaResolver
                 // Without --config-path, Configuration.ini is looked up next to the running
                 // executable, not in the working directory.
                 location = parsed.ConfigFileLocation ?? 
-                           Path.Combine(Path.GetDirectoryName(System.Diagnostics.Process.GetCurrentProcess().MainModule?.FileName) ?? string.Empty, ConfigurationFile);
+                           Path.Combine(Path.GetDirectoryName(Process.GetCurrentProcess().MainModule?.FileName) ?? string.Empty, ConfigurationFile);
             });
 
             return location;
@@ -89,7 +89,7 @@ namespace Peldera.ScaResolver
             // Rewrites "-h" to "--help" and underscores in option names (before any '=') to
             // dashes, so "--scan_path" parses as "--scan-path"; values are left untouched.
             var realArgs = args
-                .Select((arg, i) =>
+                .Select(arg =>
                     arg == "-h"                   ? "--help" :
                     arg.StartsWith("-") ? arg.Split('=')[0].Replace("_", "-") + arg.Substring(arg.Split('=')[0].Length) :
                                           arg);
